@@ -667,6 +667,17 @@ namespace WMCSharp
         public static GetCallListDemarshallerType GetCallListDem;
 
         /// <summary>
+        /// One native call record, 1072 bytes. Only the header and dwID are read.
+        /// </summary>
+        [StructLayout(LayoutKind.Sequential, Size = 1072)]
+        public struct RILCALLINFO
+        {
+            public uint cbSize;
+            public uint dwParams;
+            public uint dwID;
+        }
+
+        /// <summary>
         /// Field order and uint widths must match the native layout because Marshal.PtrToStructure
         /// reads the fields in sequence.
         /// </summary>

@@ -442,7 +442,7 @@ namespace WMCSharp
 
                     // Record n starts at base + n * 1072, so the second record (runner 1) is at
                     // base + 1072.
-                    srcRILCallInfo = lpRILCallInfoArr.ToInt32() + runner * 1072;
+                    srcRILCallInfo = lpRILCallInfoArr.ToInt64() + runner * 1072;
                     IntPtr srcRILCallInfoPtr = new IntPtr(srcRILCallInfo);
 
                     RILCALLINFO rilci;
@@ -482,21 +482,21 @@ namespace WMCSharp
             GCHandle devSpecStructHandle = GCHandle.Alloc(obj, GCHandleType.Pinned);
 
             IntPtr objPtr = ObjHandle.AddrOfPinnedObject();
-            IntPtr lpDataPtr = (IntPtr)objPtr.ToInt32();
+            IntPtr lpDataPtr = (IntPtr)objPtr.ToInt64();
 
             // Offset 8 is the third header uint, lpData. Writing to it before Marshal.Copy would
             // be overwritten by the copy, which is why the write comes after.
-            uint* pdevspe = (uint*)((IntPtr)lpDataPtr.ToInt32() + 8);
+            uint* pdevspe = (uint*)((IntPtr)lpDataPtr.ToInt64() + 8);
 
             IntPtr lpData = devSpecStructHandle.AddrOfPinnedObject();
-            IntPtr lpStructObjPtr = (IntPtr)lpData.ToInt32();
+            IntPtr lpStructObjPtr = (IntPtr)lpData.ToInt64();
 
             // Copies the managed struct's bytes over the whole buffer, so this must run before
             // lpData is patched.
             Marshal.Copy(lpStructObjPtr, DevSpecObjBytes, 0, (int)dwSize);
 
             // Point lpData at the payload that follows the header
-            *pdevspe = (uint)lpDataPtr.ToInt32() + RILDEVSPEC_SIZE;
+            *pdevspe = (uint)lpDataPtr.ToInt64() + RILDEVSPEC_SIZE;
 
             ObjHandle.Free();
             devSpecStructHandle.Free();
@@ -577,7 +577,7 @@ namespace WMCSharp
         /// </summary>
         public uint GetPositionInfoType(IntPtr lpData)
         {
-            IntPtr lpDestDataPtr = new IntPtr(lpData.ToInt32() + 8);
+            IntPtr lpDestDataPtr = new IntPtr(lpData.ToInt64() + 8);
             return (uint)Marshal.ReadInt32(lpDestDataPtr);
         }
 
@@ -687,7 +687,7 @@ namespace WMCSharp
             public uint dwNumUnblockRetries;
         }
 
-        public struct RILDEVSPECGETPINRETRY_OUT
+        public unsafe struct RILDEVSPECGETPINRETRY_OUT
         {
             public uint dwCmd;
             public uint cbSize;
@@ -698,7 +698,7 @@ namespace WMCSharp
             public uint dataDwFacility;
             public uint dataCardAppDwAppType;
             public uint dataCardAppLen;
-            public Byte[] dataCardAppAidInfoAid;
+            public fixed Byte dataCardAppAidInfoAid[32];
         }
 
         public struct RILDEVSPECGETRUIMSTATUS

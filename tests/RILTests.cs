@@ -64,8 +64,9 @@ namespace WMCSharp.Tests
 
         public IntPtr Ok(int hr)
         {
-            Assert.Equal(RIL.RIL_RESULT_OK, Result(hr).Key);
-            return Result(hr).Value;
+            KeyValuePair<uint, IntPtr> result = Result(hr);
+            Assert.Equal(RIL.RIL_RESULT_OK, result.Key);
+            return result.Value;
         }
 
         public void Refused(int hr)

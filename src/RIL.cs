@@ -181,7 +181,8 @@ namespace WMCSharp
         }
 
         /// <summary>
-        /// Returns -1 when there is no handle. Otherwise it returns the native result.
+        /// Returns -1 when there is no handle. Otherwise it returns the native result, and on
+        /// success clears the handle so that Initialize can open a new one.
         /// </summary>
         public int Deinitialize()
         {
@@ -193,6 +194,11 @@ namespace WMCSharp
             }
 
             hr = RILPInvoke.RIL_Deinitialize(m_hRil);
+
+            if (hr >= 0)
+            {
+                m_hRil = IntPtr.Zero;
+            }
 
             return hr;
         }
@@ -234,7 +240,8 @@ namespace WMCSharp
 
         /// <summary>
         /// The id returned by RIL_GetCallList keys the pending transaction, and RILResultCb uses it
-        /// to find the handler. Hashtable.Add throws if the same id is already present.
+        /// to find the handler, which is removed when its result arrives. A failed call gets no id
+        /// and adds nothing.
         /// </summary>
         public int GetCallList(GetCallListCbType gclCbType)
         {
@@ -247,7 +254,10 @@ namespace WMCSharp
 
                 hr = RILPInvoke.RIL_GetCallList(m_hRil);
                 GetCallListCbClass gclc = new GetCallListCbClass(gclCbType);
-                TransactionTable.Add(hr, gclc);
+                if (hr > 0)
+                {
+                    TransactionTable.Add(hr, gclc);
+                }
 
             }
 
@@ -356,6 +366,7 @@ namespace WMCSharp
 			{
 				// An unknown id yields null from the Hashtable rather than an exception.
 				tranC = (TransactionClass)TransactionTable[ hrCmdID ];
+				TransactionTable.Remove( hrCmdID );
 			}
 
 			if( tranC != null )
@@ -471,12 +482,13 @@ namespace WMCSharp
         /// <summary>
         /// Builds the buffer passed to RIL_DevSpecific. The first RILDEVSPEC_SIZE (12) bytes are
         /// the header dwCmd, cbSize, lpData, each a uint. The payload follows the header. dwSize
-        /// must cover the header plus the payload, because exactly dwSize bytes are copied out of
-        /// obj.
+        /// must cover the header plus the payload. At most the size of obj is copied out of it,
+        /// and any bytes past that stay zero. The buffer is allocated pinned, so the lpData
+        /// address written into it stays valid when it is passed to native code.
         /// </summary>
         public unsafe Byte[] RILDevSpecToByteArray(Object obj, uint dwSize)
         {
-            Byte[] DevSpecObjBytes = new Byte[dwSize];
+            Byte[] DevSpecObjBytes = GC.AllocateArray<Byte>((int)dwSize, true);
 
             GCHandle ObjHandle = GCHandle.Alloc(DevSpecObjBytes, GCHandleType.Pinned);
             GCHandle devSpecStructHandle = GCHandle.Alloc(obj, GCHandleType.Pinned);
@@ -491,9 +503,9 @@ namespace WMCSharp
             IntPtr lpData = devSpecStructHandle.AddrOfPinnedObject();
             IntPtr lpStructObjPtr = (IntPtr)lpData.ToInt64();
 
-            // Copies the managed struct's bytes over the whole buffer, so this must run before
+            // Copies the managed struct's bytes to the start of the buffer, so this must run before
             // lpData is patched.
-            Marshal.Copy(lpStructObjPtr, DevSpecObjBytes, 0, (int)dwSize);
+            Marshal.Copy(lpStructObjPtr, DevSpecObjBytes, 0, Math.Min((int)dwSize, Marshal.SizeOf(obj)));
 
             // Point lpData at the payload that follows the header
             *pdevspe = (uint)lpDataPtr.ToInt64() + RILDEVSPEC_SIZE;
@@ -636,10 +648,13 @@ namespace WMCSharp
         {
             public GetCallListCbClass(GetCallListCbType CbType)
             {
-                // GetCallListCb is static, so every instance and every pending call list share one
-                // callback, and the last one constructed is the one that is used.
+                // Each pending call list keeps its own callback. The static GetCallListCb holds the
+                // last one constructed.
                 GetCallListCb = CbType;
+                m_GetCallListCb = CbType;
             }
+
+            private GetCallListCbType m_GetCallListCb;
 
             /// <summary>
             /// sender must be a RIL, because the cast throws for anything else.
@@ -648,7 +663,7 @@ namespace WMCSharp
             {
                 RILCALLINFO[] m_call_info;
                 m_call_info = ((RIL)sender).GetRILCallInfo(lpData, cbData);
-                GetCallListCb(dwCode, m_call_info, dwParam);
+                m_GetCallListCb(dwCode, m_call_info, dwParam);
             }
         }
 

@@ -140,6 +140,8 @@ namespace WMCSharp.Tests
         {
             Assert.Equal(0, ril.Deinitialize());
             Assert.True(ril.Hangup() < 0);
+            Assert.Equal(0, ril.Initialize(RIL.RIL_NCLASS_ALL));
+            phone.Ok(ril.Hangup());
         }
 
         [Fact]
@@ -208,6 +210,10 @@ namespace WMCSharp.Tests
             phone.Ok(ril.Dial("5550100", RIL.RIL_CALLTYPE_VOICE, RIL.RIL_DIALOPT_NONE));
             phone.Ok(ril.Dial("5550101", RIL.RIL_CALLTYPE_VOICE, RIL.RIL_DIALOPT_NONE));
             Assert.Equal(new uint[] { 1, 2 }, phone.CallIds());
+
+            RIL closed = new RIL();
+            Assert.True(closed.GetCallList(null) < 0);
+            Assert.True(closed.GetCallList(null) < 0);
         }
 
         [Fact]
@@ -328,6 +334,11 @@ namespace WMCSharp.Tests
             Assert.Equal(phoneStore, ril.MarshalCDMASmsConfig(phone.Ok(phone.DevSpecific(RIL.RIL_DEVSPECIFIC_GET_SMS_STORAGE_CONFIG))).StoreType);
 
             phone.Refused(phone.DevSpecific(0));
+
+            // The bytes that dwSize asks for past the struct are zeros, not the array allocated after it.
+            object header = new RIL.RILDEVSPECIFIC { dwCmd = RIL.RIL_DEVSPECIFIC_GET_PIN_RETRY };
+            byte[] following = { 0xFF, 0xFF, 0xFF, 0xFF };
+            Assert.Equal(new byte[52], ril.RILDevSpecToByteArray(header, RIL.RILDEVSPECGETPINRETRY_OUT_SIZE)[12..]);
         }
     }
 }

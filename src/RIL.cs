@@ -490,27 +490,25 @@ namespace WMCSharp
         {
             Byte[] DevSpecObjBytes = GC.AllocateArray<Byte>((int)dwSize, true);
 
-            GCHandle ObjHandle = GCHandle.Alloc(DevSpecObjBytes, GCHandleType.Pinned);
+            GCHandle devSpecBytesHandle = GCHandle.Alloc(DevSpecObjBytes, GCHandleType.Pinned);
             GCHandle devSpecStructHandle = GCHandle.Alloc(obj, GCHandleType.Pinned);
 
-            IntPtr objPtr = ObjHandle.AddrOfPinnedObject();
-            IntPtr lpDataPtr = (IntPtr)objPtr.ToInt64();
+            IntPtr devSpecBytesPtr = devSpecBytesHandle.AddrOfPinnedObject();
 
             // Offset 8 is the third header uint, lpData. Writing to it before Marshal.Copy would
             // be overwritten by the copy, which is why the write comes after.
-            uint* pdevspe = (uint*)((IntPtr)lpDataPtr.ToInt64() + 8);
+            uint* plpData = (uint*)(devSpecBytesPtr + 8);
 
-            IntPtr lpData = devSpecStructHandle.AddrOfPinnedObject();
-            IntPtr lpStructObjPtr = (IntPtr)lpData.ToInt64();
+            IntPtr devSpecStructPtr = devSpecStructHandle.AddrOfPinnedObject();
 
             // Copies the managed struct's bytes to the start of the buffer, so this must run before
             // lpData is patched.
-            Marshal.Copy(lpStructObjPtr, DevSpecObjBytes, 0, Math.Min((int)dwSize, Marshal.SizeOf(obj)));
+            Marshal.Copy(devSpecStructPtr, DevSpecObjBytes, 0, Math.Min((int)dwSize, Marshal.SizeOf(obj)));
 
             // Point lpData at the payload that follows the header
-            *pdevspe = (uint)lpDataPtr.ToInt64() + RILDEVSPEC_SIZE;
+            *plpData = (uint)devSpecBytesPtr.ToInt64() + RILDEVSPEC_SIZE;
 
-            ObjHandle.Free();
+            devSpecBytesHandle.Free();
             devSpecStructHandle.Free();
 
             return DevSpecObjBytes;

@@ -429,7 +429,7 @@ namespace WMCSharp
         public RILCALLINFO[] GetRILCallInfo(System.IntPtr lpRILCallInfoArr, uint cbData)
         {
             RILCALLINFO[] ril_call_infoArray = null;
-            UInt32 nNumCallInfoRecs = (uint)(cbData / 1072);
+            UInt32 nNumCallInfoRecs = cbData / 1072;
             Int64 destRILCallInfo = 0;
 
             DebugWriteLine("GetRILCallInfo nNumCallInfoRecs:" + nNumCallInfoRecs.ToString());
@@ -457,7 +457,6 @@ namespace WMCSharp
                     IntPtr srcRILCallInfoPtr = new IntPtr(srcRILCallInfo);
 
                     RILCALLINFO rilci;
-                    rilci = new RILCALLINFO();
 
                     rilci = (RILCALLINFO)Marshal.PtrToStructure(srcRILCallInfoPtr, typeof(RILCALLINFO));
                     DebugWriteLine("GetRILCallInfo destRILCallInfo start:" + destRILCallInfo.ToString() + "  CallId:" + rilci.dwID.ToString());
@@ -525,7 +524,7 @@ namespace WMCSharp
             encoding.GetBytes(SrcStr, 0, SrcStr.Length, AsciiBytes, 0);
 
             // Native code reads up to this terminator.
-            AsciiBytes[SrcStr.Length] = (byte)0;
+            AsciiBytes[SrcStr.Length] = 0;
 
             return AsciiBytes;
         }
@@ -659,9 +658,9 @@ namespace WMCSharp
             /// </summary>
             public override void DemarshalAndCb(Object sender, uint dwCode, int hrCmdID, IntPtr lpData, uint cbData, uint dwParam)
             {
-                RILCALLINFO[] m_call_info;
-                m_call_info = ((RIL)sender).GetRILCallInfo(lpData, cbData);
-                m_GetCallListCb(dwCode, m_call_info, dwParam);
+                RILCALLINFO[] call_info;
+                call_info = ((RIL)sender).GetRILCallInfo(lpData, cbData);
+                m_GetCallListCb(dwCode, call_info, dwParam);
             }
         }
 
